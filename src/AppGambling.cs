@@ -1355,13 +1355,13 @@ namespace BRCGambling
                     // wins 92 and a bet of 63 wins 94.
                     winAmount = Mathf.RoundToInt(currentBlackjackGame.Bet * 1.5f);
                     GamblingManager.Rep += currentBlackjackGame.Bet + winAmount;
-                    GamblingSaveData.Instance.BlackjackNetRep += currentBlackjackGame.Bet + winAmount;
+                    GamblingSaveData.Instance.BlackjackNetRep += winAmount;
                     break;
                 case BlackjackResult.PlayerWin:
                 case BlackjackResult.DealerBust:
                     winAmount = currentBlackjackGame.Bet;
                     GamblingManager.Rep += currentBlackjackGame.Bet + winAmount;
-                    GamblingSaveData.Instance.BlackjackNetRep += currentBlackjackGame.Bet + winAmount;
+                    GamblingSaveData.Instance.BlackjackNetRep += winAmount;
                     break;
                 // A push only returns the stake and leaves the blackjack stats unchanged.
                 case BlackjackResult.Push:
@@ -1414,7 +1414,7 @@ namespace BRCGambling
             });
             ScrollView.AddButton(howBtn);
 
-            if (WagerLobbyManager.State != WagerLobbyState.None)
+            if (WagerLobbyManager.State != WagerLobbyState.Idle)
             {
                 SimplePhoneButton viewLobby = PhoneUIUtility.CreateSimpleButton("<color=#FF8800>View Current Lobby</color>");
                 viewLobby.OnConfirm += () => ShowWagerLobby();

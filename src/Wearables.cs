@@ -277,7 +277,7 @@ public class WearableFollower : MonoBehaviour
         Transform frame = visual != null ? visual : playerRoot;
         // With no bone found, the origin sits at a fixed height along the frame's up axis: 1.6 for
         // head items and 1.1 otherwise.
-        Vector3 origin = bone != null ? bone.position : frame.position + frame.up * (def.WearAnchor == EffectDefinition.Anchor.Head ? 1.6f : 1.1f);
+        Vector3 origin = bone != null ? bone.position : frame.position + frame.up * (def.WearAnchor == WearAnchor.Head ? 1.6f : 1.1f);
 
         // Offset and rotation are applied in the frame's space, so adjustments turn with the
         // character.
@@ -300,7 +300,7 @@ public class WearableFollower : MonoBehaviour
 
         Transform search = visual != null ? visual : playerRoot;
         // Non-head items use "s2", falling back to "s1".
-        bone = def.WearAnchor == EffectDefinition.Anchor.Head ? FindBone(search, "head") : FindBone(search, "s2") ?? FindBone(search, "s1");
+        bone = def.WearAnchor == WearAnchor.Head ? FindBone(search, "head") : FindBone(search, "s2") ?? FindBone(search, "s1");
     }
 
     /// <summary>
