@@ -333,13 +333,13 @@ namespace BRCGambling
             }
             else if (msg.StartsWith(MSG_LOCK))
             {
-                if (sender != WagerLobbyManager.HostId) return;
+                if (sender != WagerLobbyManager.HostId || !WagerLobbyManager.LocalPlayerInLobby()) return;
                 WagerLobbyManager.State = WagerLobbyState.Locked;
                 OnLobbyUpdated?.Invoke();
             }
             else if (msg.StartsWith(MSG_RESOLVE))
             {
-                if (sender != WagerLobbyManager.HostId) return;
+                if (sender != WagerLobbyManager.HostId || !WagerLobbyManager.LocalPlayerInLobby()) return;
                 string data2 = msg.Substring(MSG_RESOLVE.Length);
                 string[] parts = data2.Split(':');
                 if (parts.Length >= 3)
@@ -448,7 +448,6 @@ namespace BRCGambling
             if (parts.Length < 4) return;
 
             WagerLobbyManager.IsPublic = parts[0] == "1";
-            WagerLobbyManager.State = (WagerLobbyState)int.Parse(parts[1]);
             ushort hostId;
             if (ushort.TryParse(parts[2], out hostId))
                 WagerLobbyManager.HostId = hostId;
@@ -480,6 +479,9 @@ namespace BRCGambling
                 }
             }
 
+            // A player outside the lobby takes only the host and the public flag.
+            if (!players.ContainsKey(localPlayerId)) return;
+            WagerLobbyManager.State = (WagerLobbyState)int.Parse(parts[1]);
             WagerLobbyManager.Players = players;
 
             // If the host's copy of our wager is 0 but we have a local wager, restore it
