@@ -75,27 +75,13 @@ namespace BRCGambling
                 }
             }
 
-            data = data ?? new GamblingSaveData();
-            // A hand-edited file may hold nulls where the lists should be.
-            data.OwnedEffectIds = data.OwnedEffectIds ?? new List<string>();
-            data.EquippedEffectIds = data.EquippedEffectIds ?? new List<string>();
-            data.RarestItemRarity = data.RarestItemRarity ?? "";
-            data.RarestItemName = data.RarestItemName ?? "";
-            Instance = data;
+            Instance = data ?? new GamblingSaveData();
         }
 
-        /// <summary>
-        /// Writes a temporary file and moves it over the save, so a failed write never leaves half
-        /// a file. Errors are not caught: a caller that must know the save reached the disk finds
-        /// out.
-        /// </summary>
         public void Save()
         {
-            string path = FilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string temp = path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(this, JsonOptions));
-            File.Move(temp, path, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOptions));
         }
 
         public void AddEffect(string id)
@@ -141,8 +127,6 @@ namespace BRCGambling
         public string EquipBlockReason(string id)
         {
             EffectDefinition def = EffectRegistry.Get(id);
-            if (def == null) return "This item no longer exists.";
-            if (!OwnedEffectIds.Contains(id)) return "You don't own this item.";
             if (def.Rarity == RewardTier.Mythic && EquippedMythicCount >= MaxMythics)
                 return "You can only equip " + MaxMythics + " Mythics.";
             if (!def.IsPassive && EquippedEffectCount >= MaxEquipped)
