@@ -217,9 +217,9 @@ namespace BRCGambling
             }
 
             cc.BroadcastCustomPacket(Encode(MSG_RESOLVE + winnerId + ":" + wager + ":" + displayName), PACKET_ID, IMessage.SendModes.Reliable);
-            OnResolve?.Invoke(winnerId, personalRepChange, displayName);
             WagerLobbyManager.Reset();
             OnLobbyUpdated?.Invoke();
+            OnResolve?.Invoke(winnerId, personalRepChange, displayName);
         }
 
         // ==================== PACKET HANDLING ====================
@@ -322,8 +322,8 @@ namespace BRCGambling
             {
                 if (sender != WagerLobbyManager.HostId) return;
                 WagerLobbyManager.Reset();
-                OnKicked?.Invoke();
                 OnLobbyUpdated?.Invoke();
+                OnKicked?.Invoke();
             }
             else if (msg.StartsWith(MSG_CLOSE))
             {
@@ -369,9 +369,9 @@ namespace BRCGambling
                             GamblingSaveData.Instance.WagerLosses++;
                         }
 
-                        OnResolve?.Invoke(winnerId, personalRepChange, displayName);
                         WagerLobbyManager.Reset();
                         OnLobbyUpdated?.Invoke();
+                        OnResolve?.Invoke(winnerId, personalRepChange, displayName);
                     }
                 }
             }
