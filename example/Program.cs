@@ -106,7 +106,7 @@ namespace Example
                     string label = string.Join(" ", w.Skip(1).Take(counted ? w.Count - 2 : w.Count - 1));
                     if (!GUIHost.Click(label, k) && !EventSystem.Click(label)) Console.WriteLine("No button labelled " + label);
                     return true;
-                case "set" when w.Count >= 3:
+                case "set" when w.Count >= 2:
                     if (!GUIHost.Set(int.Parse(w[1]), string.Join(" ", w.Skip(2)))) Console.WriteLine("Control " + w[1] + " takes no value.");
                     return true;
                 case "config" when w.Count == 4:

@@ -20,6 +20,9 @@ namespace Reptile
             instance = go.AddComponent<WorldHandler>();
             Core.Instance = go.AddComponent<Core>();
             instance.currentPlayer = instance.CreatePlayer(playerName);
+            // In play the cursor is hidden and locked to the game.
+            Cursor.visible = false;
+            Cursor.lockState = CursorLockMode.Locked;
             return instance;
         }
 
