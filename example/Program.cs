@@ -87,7 +87,7 @@ namespace Example
                     if (w.Count > 1) phone.Select(int.Parse(w[1]));
                     phone.Confirm();
                     return true;
-                case "type" when w.Count >= 2:
+                case "type":
                     if (TextInput.Instance == null || !TextInput.Instance.IsOpen) Console.WriteLine("No prompt is open.");
                     else if (!TextInput.Instance.Submit(string.Join(" ", w.Skip(1)))) Console.WriteLine("[prompt] Not accepted; type again or cancel.");
                     return true;
@@ -95,7 +95,12 @@ namespace Example
                     TextInput.Instance?.Cancel();
                     return true;
                 case "wait" when w.Count == 2:
-                    PlayerLoop.Run(float.Parse(w[1], CultureInfo.InvariantCulture));
+                    // In real time, as the game runs, so web replies and other players' packets arrive meanwhile.
+                    for (float t = 0f; t < float.Parse(w[1], CultureInfo.InvariantCulture); t += PlayerLoop.FrameTime)
+                    {
+                        PlayerLoop.RunFrame();
+                        System.Threading.Thread.Sleep((int)(PlayerLoop.FrameTime * 1000));
+                    }
                     return true;
                 case "key" when w.Count == 2:
                     Input.PressKey(Enum.Parse<KeyCode>(w[1], true));

@@ -25,8 +25,15 @@ namespace RedeemService
                     : "{\"success\":false,\"error\":\"invalid_key\"}";
                 byte[] body = Encoding.UTF8.GetBytes(reply);
                 context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (HttpListenerException)
+                {
+                    // The caller left before the reply (a game closed mid-request); serve the next one.
+                }
             }
         }
     }
