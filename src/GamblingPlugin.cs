@@ -62,6 +62,8 @@ namespace BRCGambling
 
         private void OnDestroy()
         {
+            // Stats changed without a REP change (a lost hand, a lost race) are written at quit.
+            GamblingSaveData.Instance?.Save();
             PassiveSync.Shutdown();
             WagerSync.Shutdown();
             harmony?.UnpatchAll(GUID);

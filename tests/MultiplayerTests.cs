@@ -259,7 +259,7 @@ namespace Tests
                     {
                         while ((line = reader.ReadLine()) != null) lines.Add(line);
                     }
-                    catch (IOException) { }
+                    catch (Exception e) when (e is IOException || e is ObjectDisposedException) { }
                 }) { IsBackground = true }.Start();
             }
 
