@@ -142,16 +142,9 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperLeft };
     }
 
+    /// <summary>Sizes mean nothing here: nothing is laid out.</summary>
     public sealed class GUILayoutOption
     {
-        internal readonly string Name;
-        internal readonly float Value;
-
-        internal GUILayoutOption(string name, float value)
-        {
-            Name = name;
-            Value = value;
-        }
     }
 
     public static class GUI
@@ -164,9 +157,6 @@ namespace UnityEngine
 
         public static GUISkin skin => defaultSkin;
 
-        /// <summary>The name last given to FocusControl; null drops the focus.</summary>
-        internal static string FocusedControl { get; private set; }
-
         public static bool Button(Rect position, string text)
         {
             return GUIHost.DoButton(text);
@@ -174,7 +164,6 @@ namespace UnityEngine
 
         public static void FocusControl(string name)
         {
-            FocusedControl = name;
         }
 
         public static void DragWindow(Rect position)
@@ -279,22 +268,22 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width)
         {
-            return new GUILayoutOption("Width", width);
+            return new GUILayoutOption();
         }
 
         public static GUILayoutOption Height(float height)
         {
-            return new GUILayoutOption("Height", height);
+            return new GUILayoutOption();
         }
 
         public static GUILayoutOption ExpandWidth(bool expand)
         {
-            return new GUILayoutOption("ExpandWidth", expand ? 1f : 0f);
+            return new GUILayoutOption();
         }
 
         public static GUILayoutOption ExpandHeight(bool expand)
         {
-            return new GUILayoutOption("ExpandHeight", expand ? 1f : 0f);
+            return new GUILayoutOption();
         }
     }
 
@@ -327,11 +316,6 @@ namespace UnityEngine
             Text = text ?? "";
             Value = value ?? "";
         }
-
-        public override string ToString()
-        {
-            return Value.Length > 0 ? $"{Kind} \"{Text}\" = {Value}" : $"{Kind} \"{Text}\"";
-        }
     }
 
     /// <summary>
@@ -358,9 +342,6 @@ namespace UnityEngine
         /// <summary>The controls of the last Repaint pass, in draw order.</summary>
         public static IReadOnlyList<GUIControl> Controls => controls;
 
-        /// <summary>True when the last input reached its control.</summary>
-        public static bool LastInputDelivered { get; private set; }
-
         /// <summary>
         /// One frame of IMGUI: a Layout pass, then, with an input queued, the input pass and the
         /// Layout that Unity runs ahead of the next event, then a Repaint pass.
@@ -374,7 +355,6 @@ namespace UnityEngine
                 RunPass(drawAll, EventType.Layout);
                 if (input != null)
                 {
-                    LastInputDelivered = false;
                     pending = input;
                     inputPass = true;
                     try
@@ -536,7 +516,6 @@ namespace UnityEngine
 
             value = pending.Value;
             pending = null;
-            LastInputDelivered = true;
             Event.current.type = EventType.Used;
             return true;
         }
