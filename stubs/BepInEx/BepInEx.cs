@@ -29,14 +29,6 @@ namespace BepInEx
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        public string DependencyGUID { get; }
-
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
@@ -178,8 +170,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        public T DefaultValue { get; internal set; }
-
         public override Type SettingType => typeof(T);
 
         public T Value
@@ -226,7 +216,7 @@ namespace BepInEx.Configuration
             ConfigDefinition definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
 
-            ConfigEntry<T> entry = new ConfigEntry<T> { ConfigFile = this, Definition = definition, Description = description, DefaultValue = defaultValue };
+            ConfigEntry<T> entry = new ConfigEntry<T> { ConfigFile = this, Definition = definition, Description = description };
             entry.Load(defaultValue);
             if (orphans.TryGetValue(definition, out string text))
             {

@@ -15,8 +15,6 @@ namespace CommonAPI
         private static readonly List<(string title, Type type, Sprite icon)> registered = new List<(string, Type, Sprite)>();
         private static readonly Dictionary<string, CustomApp> created = new Dictionary<string, CustomApp>();
 
-        public static IEnumerable<string> AppTitles => registered.Select(r => r.title);
-
         /// <summary>The app on screen, or null when the phone is closed.</summary>
         public static CustomApp CurrentApp { get; private set; }
 

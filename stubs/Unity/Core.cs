@@ -57,8 +57,6 @@ namespace UnityEngine
             PlayerLoop.QueueDestroy(obj, Time.time + t);
         }
 
-        public static void DestroyImmediate(Object obj) => PlayerLoop.DestroyNow(obj);
-
         public static void DontDestroyOnLoad(Object obj)
         {
         }
@@ -70,8 +68,6 @@ namespace UnityEngine
                 if (root.activeSelf) found.AddRange(root.GetComponentsInChildren<T>());
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -404,10 +400,6 @@ namespace UnityEngine
         }
 
         public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
         {

@@ -15,14 +15,12 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = PlayerLoop.FrameTime;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             deltaTime = dt;
             time += dt;
             unscaledTime += dt;
-            frameCount++;
         }
     }
 
@@ -209,9 +207,5 @@ namespace UnityEngine
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
 
         public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-        }
     }
 }

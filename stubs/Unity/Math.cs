@@ -42,10 +42,6 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
-
-        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
-
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
@@ -53,8 +49,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return a + (b - a) * t;
         }
-
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -132,13 +126,9 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f);
         public static Color red => new Color(1f, 0f, 0f);
-        public static Color green => new Color(0f, 1f, 0f);
-        public static Color blue => new Color(0f, 0f, 1f);
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
         public static Color magenta => new Color(1f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -206,16 +196,6 @@ namespace UnityEngine
         {
             color = new Color(0f, 0f, 0f, 1f);
             if (string.IsNullOrEmpty(htmlString)) return false;
-            switch (htmlString.ToLowerInvariant())
-            {
-                case "red": color = Color.red; return true;
-                case "green": color = Color.green; return true;
-                case "blue": color = Color.blue; return true;
-                case "white": color = Color.white; return true;
-                case "black": color = Color.black; return true;
-                case "yellow": color = Color.yellow; return true;
-                case "magenta": color = Color.magenta; return true;
-            }
             if (htmlString[0] != '#') return false;
             string hex = htmlString.Substring(1);
             if (hex.Length == 3 || hex.Length == 4)
