@@ -1273,9 +1273,8 @@ namespace BRCGambling
                     TextInput.Instance.ShowOkCancel(
                         (text) =>
                         {
-                            // A non-host leaving clears only local lobby state. Nothing is sent to
-                            // the others here.
-                            WagerLobbyManager.Reset();
+                            // A non-host leaving tells the host, then clears the local lobby state.
+                            WagerSync.LeaveLobby();
                             ShowWagerMain();
                         },
                         (text) => { },

@@ -1501,7 +1501,7 @@ namespace BRCGambling
                 else
                 {
                     BombRushMP.Mono.Runtime.TextInput.Instance.ShowOkCancel(
-                        (text) => { WagerLobbyManager.Reset(); ShowWagerMain(); },
+                        (text) => { WagerSync.LeaveLobby(); ShowWagerMain(); },
                         (text) => { },
                         (text) => true,
                         "Leave the wager lobby? You will need to rejoin to participate. Type anything to confirm.",

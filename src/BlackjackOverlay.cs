@@ -329,7 +329,8 @@ namespace BRCGambling
             resultText.gameObject.SetActive(true);
             // Any CanvasGroup already on the text is reused; otherwise one is added, and the alpha
             // fade is driven through it.
-            var cg = resultText.GetComponent<CanvasGroup>() ?? resultText.gameObject.AddComponent<CanvasGroup>();
+            var cg = resultText.GetComponent<CanvasGroup>();
+            if (cg == null) cg = resultText.gameObject.AddComponent<CanvasGroup>();
             cg.alpha = 0f;
             float elapsed = 0f;
             while (elapsed < 0.4f) { elapsed += Time.deltaTime; cg.alpha = Mathf.Clamp01(elapsed / 0.4f); yield return null; }
@@ -369,7 +370,12 @@ namespace BRCGambling
             {
                 var rt = cardList[i].GetComponent<RectTransform>();
                 if (rt != null)
+                {
+                    // Anchored at the row's top centre, as the flight's target is, so y = -52.5 is
+                    // the middle of the row and the card stays where it landed.
+                    rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
                     rt.anchoredPosition = new Vector2(GetCardX(i, cardList.Count), -CARD_HEIGHT / 2f);
+                }
             }
         }
 

@@ -133,6 +133,7 @@ namespace BRCGambling
 
             var passives = remotePassives[playerId];
             var newSet = new HashSet<string>(ids);
+            remoteWorn[playerId] = newSet;
 
             var toRemove = new List<string>();
             foreach (var kvp in passives)
@@ -180,7 +181,7 @@ namespace BRCGambling
 
         /// <summary>
         /// Polls every 0.5 s for up to 10 s, so at most 20 tries, and stops early if the client is
-        /// gone, the item already exists or the player left.
+        /// gone, the item already exists, the player left or took it off, or the option is off.
         /// </summary>
         private static IEnumerator RetrySpawnRemotePassive(ushort playerId, string effectId)
         {
@@ -199,6 +200,10 @@ namespace BRCGambling
                     yield break;
 
                 if (!cc.Players.TryGetValue(playerId, out var mpPlayer))
+                    yield break;
+
+                // A player who took the item off, or the option turned off, stops the retry.
+                if (!GamblingPlugin.ShowOtherPlayerCrowns.Value || !remoteWorn[playerId].Contains(effectId))
                     yield break;
                     
                 if (mpPlayer.Player == null)
@@ -304,5 +309,9 @@ namespace BRCGambling
 
         private static Dictionary<ushort, Dictionary<string, GameObject>> remotePassives
             = new Dictionary<ushort, Dictionary<string, GameObject>>();
+
+        // The ids each player last said it wears.
+        private static Dictionary<ushort, HashSet<string>> remoteWorn
+            = new Dictionary<ushort, HashSet<string>>();
     }
 }

@@ -31,6 +31,8 @@ namespace BRCGambling
 
         // ushort playerId -> { effectId -> spawned visual GameObject }
         static Dictionary<ushort, Dictionary<string, GameObject>> remotePassives = new();
+        // ushort playerId -> the effect ids that player last said it wears
+        static Dictionary<ushort, HashSet<string>> remoteWorn = new();
 
         public static void Init()
         {
@@ -212,6 +214,7 @@ namespace BRCGambling
 
             Dictionary<string, GameObject> current = remotePassives[playerId];
             HashSet<string> target = new HashSet<string>(ids);
+            remoteWorn[playerId] = target;
 
             // Destroy ones no longer present (or whose object died with its parent)
             List<string> toRemove = new List<string>();
@@ -285,6 +288,8 @@ namespace BRCGambling
                     yield break;
 
                 if (!cc.Players.TryGetValue(playerId, out MPPlayer mpPlayer)) yield break;
+                // Abort if the player took it off or other players' items were hidden meanwhile
+                if (!GamblingPlugin.ShowOtherPlayerCrowns.Value || !remoteWorn[playerId].Contains(effectId)) yield break;
                 if (mpPlayer.Player == null) continue;
 
                 SpawnPassiveOnPlayer(playerId, effectId, mpPlayer.Player.transform);

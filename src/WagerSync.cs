@@ -26,6 +26,7 @@ namespace BRCGambling
         private const string MSG_CLOSE = "WCL:";       // Host closes lobby
         private const string MSG_RESOLVE = "WRV:";     // Host resolves wager
         private const string MSG_LOCK = "WLK:";        // Lobby locked
+        private const string MSG_LEAVE = "WLV:";       // Client leaves lobby
 
         public static Action OnLobbyUpdated;
         public static Action OnKicked;
@@ -180,6 +181,16 @@ namespace BRCGambling
             cc.SendCustomPacketToPlayer(Encode(MSG_JOIN_REQ + GetLocalDisplayName()), PACKET_ID, WagerLobbyManager.HostId, IMessage.SendModes.Reliable);
         }
 
+        public static void LeaveLobby()
+        {
+            ClientController cc = ClientController.Instance;
+            if (cc == null) return;
+
+            cc.SendCustomPacketToPlayer(Encode(MSG_LEAVE), PACKET_ID, WagerLobbyManager.HostId, IMessage.SendModes.Reliable);
+            WagerLobbyManager.Reset();
+            OnLobbyUpdated?.Invoke();
+        }
+
         public static void ResolveWager(ushort winnerId)
         {
             if (!WagerLobbyManager.IsHost) return;
@@ -235,7 +246,8 @@ namespace BRCGambling
             if (msg.StartsWith(MSG_CREATE))
             {
                 string[] parts = msg.Substring(MSG_CREATE.Length).Split(':');
-                if (parts.Length >= 2)
+                // A host or member keeps its own lobby when another one opens.
+                if (parts.Length >= 2 && !WagerLobbyManager.LocalPlayerInLobby())
                 {
                     bool isPublic = parts[0] == "1";
                     WagerLobbyManager.HostId = sender;
@@ -289,6 +301,7 @@ namespace BRCGambling
             else if (msg.StartsWith(MSG_LOBBY_UPDATE))
             {
                 if (WagerLobbyManager.IsHost) return;
+                if (WagerLobbyManager.LocalPlayerInLobby() && sender != WagerLobbyManager.HostId) return;
                 string data2 = msg.Substring(MSG_LOBBY_UPDATE.Length);
                 ParseLobbyUpdate(data2);
                 OnLobbyUpdated?.Invoke();
@@ -318,6 +331,12 @@ namespace BRCGambling
                 BroadcastLobbyUpdate();
                 OnLobbyUpdated?.Invoke();
             }
+            else if (msg.StartsWith(MSG_LEAVE))
+            {
+                if (!WagerLobbyManager.IsHost || !WagerLobbyManager.Players.Remove(sender)) return;
+                BroadcastLobbyUpdate();
+                OnLobbyUpdated?.Invoke();
+            }
             else if (msg.StartsWith(MSG_KICK))
             {
                 if (sender != WagerLobbyManager.HostId) return;
@@ -341,7 +360,7 @@ namespace BRCGambling
             {
                 if (sender != WagerLobbyManager.HostId || !WagerLobbyManager.LocalPlayerInLobby()) return;
                 string data2 = msg.Substring(MSG_RESOLVE.Length);
-                string[] parts = data2.Split(':');
+                string[] parts = data2.Split(new[] { ':' }, 3);
                 if (parts.Length >= 3)
                 {
                     ushort winnerId;
@@ -430,12 +449,13 @@ namespace BRCGambling
             sb.Append(WagerLobbyManager.HostId);
             sb.Append("|");
 
-            // Players: id,name,wager,ready,host;id,name,wager,ready,host
+            // Players: id,name,wager,ready,host;id,name,wager,ready,host (the name escaped, so its
+            // commas, semicolons and pipes don't split the fields)
             var pList = new List<string>();
             foreach (var kvp in WagerLobbyManager.Players)
             {
                 var p = kvp.Value;
-                pList.Add($"{kvp.Key},{p.DisplayName},{p.WagerAmount},{(p.IsReady ? 1 : 0)},{(p.IsHost ? 1 : 0)}");
+                pList.Add($"{kvp.Key},{Uri.EscapeDataString(p.DisplayName)},{p.WagerAmount},{(p.IsReady ? 1 : 0)},{(p.IsHost ? 1 : 0)}");
             }
             sb.Append(string.Join(";", pList));
 
@@ -470,7 +490,7 @@ namespace BRCGambling
                         players[id] = new WagerPlayer
                         {
                             PlayerId = id,
-                            DisplayName = fields[1],
+                            DisplayName = Uri.UnescapeDataString(fields[1]),
                             WagerAmount = int.Parse(fields[2]),
                             IsReady = fields[3] == "1",
                             IsHost = fields[4] == "1"

@@ -62,19 +62,29 @@ namespace Tests
             using (Game game = new Game(Rep200))
             using (Peer bob = new Peer(server.Port, "Bob"))
             using (Peer carol = new Peer(server.Port, "Carol"))
+            using (Peer dave = new Peer(server.Port, "Dave"))
             {
                 game.Open();
                 Game.Press("Wager Race");
                 Game.Press("Host Public Lobby");
                 Assert.Equal("WC:1:" + Me, bob.Expect(Wager, "WC:"));
                 bob.Send(Me, Wager, "WJR:Bob", "WWS:50", "WRD:1");
-                carol.Send(Me, Wager, "WJR:Carol");
+                carol.Send(Me, Wager, "WJR:Ca,r;ol|");
                 Assert.Equal("WJO:" + Me, bob.Expect(Wager, "WJO:"));
                 carol.Expect(Wager, "WJO:");
-                Until(() => Game.Rows.Contains("Bob — 50 REP [READY]") && Game.Rows.Contains("Kick Carol"));
-                Game.Press("Kick Carol");
+                string update;
+                while (!(update = bob.Expect(Wager, "WLU:")).Contains(";" + carol.Id + ",")) { }
+                Assert.Contains(";" + carol.Id + ",Ca%2Cr%3Bol%7C,0,0,0", update);
+                Until(() => Game.Rows.Contains("Bob — 50 REP [READY]") && Game.Rows.Contains("Kick Ca,r;ol|"));
+                Game.Press("Kick Ca,r;ol|");
                 carol.Expect(Wager, "WKK:");
-                Assert.DoesNotContain(Game.Rows, r => r.Contains("Carol"));
+                Assert.DoesNotContain(Game.Rows, r => r.Contains("Ca,r;ol|"));
+
+                // Dave readies and leaves; another lobby opening leaves this one alone.
+                dave.Send(Me, Wager, "WJR:Dave", "WWS:30", "WRD:1", "WLV:", "WC:1:" + dave.Id);
+                dave.Sync(Me);
+                Assert.DoesNotContain(Game.Rows, r => r.Contains("Dave"));
+                Assert.Equal(Me, WagerLobbyManager.HostId);
 
                 Game.Press("Set Wager");
                 Assert.False(TextInput.Instance.Submit("201"));
@@ -83,12 +93,17 @@ namespace Tests
                 Game.Press("Lock Lobby & Start Wager Race");
                 bob.Expect(Wager, "WLK:");
                 Assert.Equal("── Wager Lobby — Locked — Public ──", Game.Rows[1]);
-                Assert.Contains("Wager race locked! Tester (100 REP), Bob (50 REP)", Chat.Last());
+                Assert.Equal("Wager race locked! Tester (100 REP), Bob (50 REP) — no one can lose more than their own wager. Start a grace through the multiplayer menu!", Chat.Last());
+
+                // A grace that Bob is not in wins REP but leaves the wager locked.
+                GraffitiRace.Run(10, new Dictionary<ushort, float> { [Me] = 10 }, new Dictionary<ushort, byte>());
+                Assert.Equal("Wager not resolved — not all wager players were in the grace.", Chat.Last());
+                Assert.Equal(WagerLobbyState.Locked, WagerLobbyManager.State);
 
                 GraffitiRace.Run(10, new Dictionary<ushort, float> { [Me] = 10, [bob.Id] = 4 }, new Dictionary<ushort, byte>());
                 Assert.Equal("WRV:" + Me + ":100:Tester", bob.Expect(Wager, "WRV:"));
-                // 200, +50 for the grace with two players, +50 matched from Bob.
-                Assert.Equal(300, GamblingManager.Rep);
+                // 200, +25 for the grace alone, +50 for the grace with two players, +50 matched from Bob.
+                Assert.Equal(325, GamblingManager.Rep);
                 Assert.Equal(1, Game.Save.WagerWins);
                 Assert.Equal(50, Game.Save.BiggestWagerWon);
                 Assert.Equal("Wager resolved! Tester wins 50 REP!", Chat.Last());
@@ -101,10 +116,11 @@ namespace Tests
         {
             using (Game game = new Game(Rep200))
             using (Peer alice = new Peer(server.Port, "Alice"))
+            using (Peer bob = new Peer(server.Port, "Bob"))
             {
                 game.Open();
                 Game.Press("Wager Race");
-                string a = alice.Id + ",Alice,100,1,1";
+                string a = alice.Id + ",Al%3Ai%2Cc%3Be%7C,100,1,1";
                 alice.Send(0, Wager, "WC:1:" + alice.Id, "WLU:1|1|" + alice.Id + "|" + a);
                 Until(() => Game.Rows.Contains("Join Available Public Lobby"));
                 Game.Press("Join Available Public Lobby");
@@ -112,7 +128,11 @@ namespace Tests
                 string me = ";" + Me + ",Tester,";
                 alice.Send(Me, Wager, "WJO:" + alice.Id);
                 alice.Send(0, Wager, "WLU:1|1|" + alice.Id + "|" + a + me + "0,0,0");
-                Until(() => Game.Rows.Contains("Alice [HOST] — 100 REP [READY]"));
+                Until(() => Game.Rows.Contains("Al:i,c;e| [HOST] — 100 REP [READY]"));
+                // Bob opens a lobby of his own: the member stays in Alice's.
+                bob.Send(0, Wager, "WC:1:" + bob.Id, "WLU:1|1|" + bob.Id + "|" + bob.Id + ",Bob,10,1,1");
+                bob.Sync(Me);
+                Assert.Equal(alice.Id, WagerLobbyManager.HostId);
 
                 Game.Press("Set Wager");
                 Assert.False(TextInput.Instance.Submit("201"));
@@ -123,18 +143,18 @@ namespace Tests
                 alice.Send(0, Wager, "WLK:", "WLU:1|2|" + alice.Id + "|" + a + me + "50,1,0");
                 Until(() => Game.Rows.Contains("Your max risk: 50 REP — Lobby Locked!"));
 
-                alice.Send(0, Wager, "WRV:" + alice.Id + ":100:Alice");
+                alice.Send(0, Wager, "WRV:" + alice.Id + ":100:Al:i,c;e|");
                 Until(() => GamblingManager.Rep != 200);
                 Assert.Equal(150, GamblingManager.Rep);
                 Assert.Equal(1, Game.Save.WagerLosses);
-                Assert.Equal("Alice won the wager race! -50 REP", Game.Rows[1]);
+                Assert.Equal("Al:i,c;e| won the wager race! -50 REP", Game.Rows[1]);
             }
         }
 
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void MemberIsPutOutByAKickOrTheHostLeaving(bool kick)
+        public void MemberLeavesThenIsPutOutByAKickOrTheHostLeaving(bool kick)
         {
             using (Game game = new Game())
             using (Peer alice = new Peer(server.Port, "Alice"))
@@ -144,8 +164,18 @@ namespace Tests
                 alice.Send(0, Wager, "WC:1:" + alice.Id);
                 Until(() => Game.Rows.Contains("Join Available Public Lobby"));
                 Game.Press("Join Available Public Lobby");
-                alice.Send(Me, Wager, "WJO:" + alice.Id);
-                alice.Send(0, Wager, "WLU:1|1|" + alice.Id + "|" + alice.Id + ",Alice,0,0,1;" + Me + ",Tester,0,0,0");
+                string both = "WLU:1|1|" + alice.Id + "|" + alice.Id + ",Alice,0,0,1;" + Me + ",Tester,0,0,0";
+                alice.Send(Me, Wager, "WJO:" + alice.Id, both);
+                Until(() => WagerLobbyManager.Players.Count == 2);
+
+                Game.Press("Back");
+                Game.Type("y");
+                // Leaving tells the host, whose update offers the lobby again.
+                Assert.Equal("WLV:", alice.Expect(Wager, "WLV:"));
+                alice.Send(0, Wager, "WLU:1|1|" + alice.Id + "|" + alice.Id + ",Alice,0,0,1");
+                Until(() => Game.Rows.Contains("Join Available Public Lobby"));
+                Game.Press("Join Available Public Lobby");
+                alice.Send(Me, Wager, "WJO:" + alice.Id, both);
                 Until(() => WagerLobbyManager.Players.Count == 2);
 
                 if (kick) alice.Send(Me, Wager, "WKK:");

@@ -76,6 +76,7 @@ namespace BRCGambling.Patches
                 if (lobby.LobbyState.Players.ContainsKey(localID))
                 {
                     byte playerTeam = lobby.LobbyState.Players[localID].Team;
+                    playerScore = lobby.LobbyState.Players[localID].Score;
                     float teamScore = lobby.LobbyState.GetScoreForTeam(playerTeam);
                     won = teamScore >= maxScore && teamScore > 0;
                 }
@@ -169,6 +170,12 @@ namespace BRCGambling.Patches
                                 highestScore = lobbyPlayer.Score;
                                 graceWinnerID = pid;
                             }
+                        }
+                        else
+                        {
+                            // A wager player missing from the grace leaves it to the check below.
+                            graceWinnerID = 0;
+                            break;
                         }
                     }
                     if (graceWinnerID != 0 && highestScore >= maxScore)
