@@ -188,7 +188,6 @@ namespace BRCGambling
 
             cc.SendCustomPacketToPlayer(Encode(MSG_LEAVE), PACKET_ID, WagerLobbyManager.HostId, IMessage.SendModes.Reliable);
             WagerLobbyManager.Reset();
-            OnLobbyUpdated?.Invoke();
         }
 
         public static void ResolveWager(ushort winnerId)
