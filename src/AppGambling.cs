@@ -49,7 +49,7 @@ namespace BRCGambling
         /// Kept between visits so the blackjack screen reopens on the last bet. ShowBlackjackBet
         /// clamps it against current REP every time.
         /// </summary>
-        int currentBet = 60;
+        int currentBet = MinBet;
         AppScreen currentScreen = AppScreen.MainMenu;
         bool blackjackAnimating = false;
         bool quickOpenEnabled = false;
@@ -68,14 +68,14 @@ namespace BRCGambling
         const string COLOR_DESC = "#888888";
         const string COLOR_REDEEM = "#FFD700";
 
-        const int MultiOpenCount = 10;
+        internal const int MultiOpenCount = 10;
 
         /// <summary>
         /// Base URL for redeem requests. The key, machine id and protocol version are added as
         /// query parameters in RedeemCodeCoroutine.
         /// </summary>
         internal const string RedeemUrl = "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
-        const int RedeemTimeoutSeconds = 20;
+        internal const int RedeemTimeoutSeconds = 20;
         /// <summary>
         /// Static so that only one redeem runs at a time, even across app instances. The coroutine
         /// runs on the plugin and can outlive this app.
@@ -138,13 +138,13 @@ namespace BRCGambling
 
         void AddHeader(string text)
         {
-            SimplePhoneButton btn = PhoneUIUtility.CreateSimpleButton("<color=#1A1A4E>── " + text + " ──</color>");
+            SimplePhoneButton btn = PhoneUIUtility.CreateSimpleButton("<color=" + COLOR_HEADER + ">── " + text + " ──</color>");
             ScrollView.AddButton(btn);
         }
 
         void AddDivider(string text)
         {
-            SimplePhoneButton btn = PhoneUIUtility.CreateSimpleButton("<color=#2A2A6E>── " + text + " ──</color>");
+            SimplePhoneButton btn = PhoneUIUtility.CreateSimpleButton("<color=" + COLOR_DIVIDER + ">── " + text + " ──</color>");
             ScrollView.AddButton(btn);
         }
 
@@ -155,7 +155,7 @@ namespace BRCGambling
         /// </summary>
         void AddDescription(string text)
         {
-            var btn = PhoneUIUtility.CreateSimpleButton("<color=#888888>" + text + "</color>");
+            var btn = PhoneUIUtility.CreateSimpleButton("<color=" + COLOR_DESC + ">" + text + "</color>");
             var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
             if (txt != null)
             {
@@ -521,11 +521,9 @@ namespace BRCGambling
             AddHeader("Inventory");
 
             var save = GamblingSaveData.Instance;
-            // The limits of 5 and 3 are literals used only in this label. The real limits are
-            // whatever GamblingSaveData enforces.
             SimplePhoneButton slotsInfo = PhoneUIUtility.CreateSimpleButton(
-                string.Format("Equipped: {0}/{1}", save.EquippedEffectCount, 5) +
-                string.Format("   Mythics: {0}/{1}", save.EquippedMythicCount, 3));
+                string.Format("Equipped: {0}/{1}", save.EquippedEffectCount, GamblingSaveData.MaxEquipped) +
+                string.Format("   Mythics: {0}/{1}", save.EquippedMythicCount, GamblingSaveData.MaxMythics));
             ScrollView.AddButton(slotsInfo);
 
             SimplePhoneButton inventoryWindowBtn = PhoneUIUtility.CreateSimpleButton(

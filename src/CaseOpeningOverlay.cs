@@ -16,8 +16,6 @@ namespace BRCGambling
     /// </summary>
     public class CaseOpeningOverlay : MonoBehaviour
     {
-        private const int MultiCount = 10;
-
         private GameObject overlayRoot;
         private TextMeshProUGUI titleText;
         private TextMeshProUGUI reelText;
@@ -34,7 +32,7 @@ namespace BRCGambling
 
         public static CaseOpeningOverlay CreateMulti(MonoBehaviour host, bool fast, Action<List<(RewardTier, EffectDefinition)>> onDone)
         {
-            return Open(MultiCount, fast, onDone);
+            return Open(AppGambling.MultiOpenCount, fast, onDone);
         }
 
         private static CaseOpeningOverlay Open(int count, bool fast, Action<List<(RewardTier, EffectDefinition)>> onDone)

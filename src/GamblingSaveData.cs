@@ -15,8 +15,8 @@ namespace BRCGambling
     /// </summary>
     public class GamblingSaveData
     {
-        private const int MaxEquipped = 5;
-        private const int MaxMythics = 3;
+        internal const int MaxEquipped = 5;
+        internal const int MaxMythics = 3;
 
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {

@@ -160,9 +160,7 @@ namespace BRCGambling
                 {
                     // DeclaredOnly on each base type in turn, because private fields of base
                     // classes aren't returned from the derived type.
-                    foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic |
-                                                  BindingFlags.Instance | BindingFlags.Static |
-                                                  BindingFlags.DeclaredOnly))
+                    foreach (var f in t.GetFields(Any | BindingFlags.DeclaredOnly))
                     {
                         // Matched by full name, so Rewired.Player needs no compile-time reference
                         // here.
@@ -171,9 +169,7 @@ namespace BRCGambling
                         if (v != null) return v;
                     }
 
-                    foreach (var p in t.GetProperties(BindingFlags.Public | BindingFlags.NonPublic |
-                                                      BindingFlags.Instance | BindingFlags.Static |
-                                                      BindingFlags.DeclaredOnly))
+                    foreach (var p in t.GetProperties(Any | BindingFlags.DeclaredOnly))
                     {
                         if (p.PropertyType.FullName != "Rewired.Player") continue;
                         if (p.GetIndexParameters().Length != 0) continue;

@@ -121,8 +121,8 @@ namespace BRCGambling
 			}
 
 			GUILayout.Label(
-				$"Effects <b>{save.EquippedEffectCount}/{5}</b>     " +
-				$"Mythics <b>{save.EquippedMythicCount}/{3}</b>     " +
+				$"Effects <b>{save.EquippedEffectCount}/{GamblingSaveData.MaxEquipped}</b>     " +
+				$"Mythics <b>{save.EquippedMythicCount}/{GamblingSaveData.MaxMythics}</b>     " +
 				$"<color={Gold}>REP {GamblingManager.Rep:N0}</color>", headerStyle);
 
 			// The strip has 2 + 6 = 8 labels, so 4 columns gives two rows of four.
@@ -152,7 +152,7 @@ namespace BRCGambling
 			if (status != null && Time.unscaledTime < statusUntil)
 				GUILayout.Label(status, statusStyle);
 			else
-				GUILayout.Label("<color=#888888>★ favourites stay on top. Selling is in the phone app.</color>", statusStyle);
+				GUILayout.Label("<color=" + Grey + ">★ favourites stay on top. Selling is in the phone app.</color>", statusStyle);
 
 			GUILayout.EndVertical();
 		}
@@ -223,10 +223,10 @@ namespace BRCGambling
 			string before = Wearables.Format(p);
 
 			GUILayout.Label("Adjust <b><color=" + AppGambling.GetRarityColor(def.Rarity) + ">" + def.DisplayName + "</color></b>", headerStyle);
-			GUILayout.Label("<color=#888888>Changes show live. Other players see them after you press Done.</color>", statusStyle);
+			GUILayout.Label("<color=" + Grey + ">Changes show live. Other players see them after you press Done.</color>", statusStyle);
 			GUILayout.Space(6);
 
-			const float PosRange = 2.5f;
+			const float PosRange = Wearables.MaxOffset;
 			p.Offset.y = SliderRow("Up / down", p.Offset.y, -PosRange, PosRange, 0.01f, "0.00");
 			p.Offset.z = SliderRow("Fwd / back", p.Offset.z, -PosRange, PosRange, 0.01f, "0.00");
 			p.Offset.x = SliderRow("Left / right", p.Offset.x, -PosRange, PosRange, 0.01f, "0.00");
@@ -239,7 +239,7 @@ namespace BRCGambling
 
 			GUILayout.Space(4);
 
-			p.Scale = SliderRow("Size", p.Scale, 0.25f, 3f, 0.05f, "0.00");
+			p.Scale = SliderRow("Size", p.Scale, Wearables.MinScale, Wearables.MaxScale, 0.05f, "0.00");
 
 			// Only passives the app knows to recolour have anything to use this on.
 			if (!string.IsNullOrEmpty(def.RecolorMaterial))

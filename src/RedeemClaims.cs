@@ -57,7 +57,7 @@ public static class RedeemClaims
 
         using (UnityWebRequest request = UnityWebRequest.Get(url))
         {
-            request.timeout = 20;
+            request.timeout = AppGambling.RedeemTimeoutSeconds;
             yield return request.SendWebRequest();
             string raw = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.text : null;
             // An "unknown_claim" reply also counts as done, so a claim the service does not know
