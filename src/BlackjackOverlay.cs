@@ -495,14 +495,14 @@ namespace BRCGambling
         {
             // Each entry stretches one strip of thickness t along an edge, inside the parent's
             // rect: top, bottom, left, right.
-            var corners = new (Vector2, Vector2, Vector2, Vector2)[]
+            var edges = new (Vector2, Vector2, Vector2, Vector2)[]
             {
                 (new Vector2(0,   1), new Vector2(1, 1), new Vector2(0, -t), new Vector2(0,  0)),
                 (new Vector2(0,   0), new Vector2(1, 0), new Vector2(0,  0), new Vector2(0,  t)),
                 (new Vector2(0,   0), new Vector2(0, 1), new Vector2(0,  0), new Vector2(t,  0)),
                 (new Vector2(1,   0), new Vector2(1, 1), new Vector2(-t, 0), new Vector2( 0, 0)),
             };
-            foreach (var (aMin, aMax, oMin, oMax) in corners)
+            foreach (var (aMin, aMax, oMin, oMax) in edges)
             {
                 var obj = new GameObject("Border");
                 obj.transform.SetParent(parent, false);

@@ -90,15 +90,15 @@ public class InfoOverlay : MonoBehaviour
         float lineH = 28f;
         for (int i = 0; i < lines.Length; i++)
         {
-            GameObject numObj = new GameObject($"Line_{i}");
-            numObj.transform.SetParent(panelObj.transform, false);
-            RectTransform numRT = numObj.AddComponent<RectTransform>();
-            numRT.anchorMin = new Vector2(0.5f, 1f);
-            numRT.anchorMax = new Vector2(0.5f, 1f);
-            numRT.pivot = new Vector2(0.5f, 1f);
-            numRT.sizeDelta = new Vector2(460, lineH);
-            numRT.anchoredPosition = new Vector2(0, y - i * lineH);
-            TextMeshProUGUI t = numObj.AddComponent<TextMeshProUGUI>();
+            GameObject lineObj = new GameObject($"Line_{i}");
+            lineObj.transform.SetParent(panelObj.transform, false);
+            RectTransform lineRT = lineObj.AddComponent<RectTransform>();
+            lineRT.anchorMin = new Vector2(0.5f, 1f);
+            lineRT.anchorMax = new Vector2(0.5f, 1f);
+            lineRT.pivot = new Vector2(0.5f, 1f);
+            lineRT.sizeDelta = new Vector2(460, lineH);
+            lineRT.anchoredPosition = new Vector2(0, y - i * lineH);
+            TextMeshProUGUI t = lineObj.AddComponent<TextMeshProUGUI>();
             t.text = lines[i];
             t.fontSize = 14;
             t.color = new Color(0.85f, 0.85f, 0.85f);

@@ -168,10 +168,10 @@ namespace BRCGambling
 
 			if (GUILayout.Button(fav ? "★" : "☆", starStyle)) ToggleFavorite(def.Id);
 
-			string declared = def.IsNew ? " <color=" + NewTag + ">[NEW]</color>" : "";
+			string newLabel = def.IsNew ? " <color=" + NewTag + ">[NEW]</color>" : "";
 			string state = equipped ? "  <color=" + Green + ">(Equipped)</color>" : "";
 			string label =
-				"<b><color=" + AppGambling.GetRarityColor(def.Rarity) + ">" + def.DisplayName + "</color></b>" + declared + state + "\n" +
+				"<b><color=" + AppGambling.GetRarityColor(def.Rarity) + ">" + def.DisplayName + "</color></b>" + newLabel + state + "\n" +
 				$"<size=11><color={Grey}>{def.Rarity} {AppGambling.GetTriggerDescription(def.Trigger)}</color></size>";
 
 			GUILayout.Label(label, nameStyle, GUILayout.ExpandWidth(true));

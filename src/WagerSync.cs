@@ -301,8 +301,7 @@ namespace BRCGambling
             {
                 if (WagerLobbyManager.IsHost) return;
                 if (WagerLobbyManager.LocalPlayerInLobby() && sender != WagerLobbyManager.HostId) return;
-                string data2 = msg.Substring(MSG_LOBBY_UPDATE.Length);
-                ParseLobbyUpdate(data2);
+                ParseLobbyUpdate(msg.Substring(MSG_LOBBY_UPDATE.Length));
                 OnLobbyUpdated?.Invoke();
             }
             else if (msg.StartsWith(MSG_WAGER_SET))
@@ -358,8 +357,7 @@ namespace BRCGambling
             else if (msg.StartsWith(MSG_RESOLVE))
             {
                 if (sender != WagerLobbyManager.HostId || !WagerLobbyManager.LocalPlayerInLobby()) return;
-                string data2 = msg.Substring(MSG_RESOLVE.Length);
-                string[] parts = data2.Split(new[] { ':' }, 3);
+                string[] parts = msg.Substring(MSG_RESOLVE.Length).Split(new[] { ':' }, 3);
                 if (parts.Length >= 3)
                 {
                     ushort winnerId;

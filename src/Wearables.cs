@@ -78,7 +78,7 @@ public static class Wearables
         if (def != null)
         {
             Placement combined = Combine(def, p);
-            GamblingPlugin.Log?.LogInfo($"[Wearables] {id}: offset {V(combined.Offset)}, rotation {V(combined.Rotation)}, scale {combined.Scale.ToString("0.##", Inv)}");
+            GamblingPlugin.Log?.LogInfo($"[Wearables] {id}: offset {FormatVector(combined.Offset)}, rotation {FormatVector(combined.Rotation)}, scale {combined.Scale.ToString("0.##", Inv)}");
         }
     }
 
@@ -120,7 +120,7 @@ public static class Wearables
     /// </summary>
     public static string Format(Placement p)
     {
-        string text = V(p.Offset) + "|" + V(p.Rotation) + "|" + p.Scale.ToString("0.###", Inv);
+        string text = FormatVector(p.Offset) + "|" + FormatVector(p.Rotation) + "|" + p.Scale.ToString("0.###", Inv);
         if (p.Color.HasValue) text += "|#" + ColorUtility.ToHtmlStringRGB(p.Color.Value);
         return text;
     }
@@ -137,8 +137,8 @@ public static class Wearables
         try
         {
             string[] parts = text.Split('|');
-            if (parts.Length > 0) p.Offset = ParseV(parts[0]);
-            if (parts.Length > 1) p.Rotation = ParseV(parts[1]);
+            if (parts.Length > 0) p.Offset = ParseVector(parts[0]);
+            if (parts.Length > 1) p.Rotation = ParseVector(parts[1]);
             if (parts.Length > 2 && float.TryParse(parts[2].Trim(), System.Globalization.NumberStyles.Float, Inv, out float s)) p.Scale = s;
             if (parts.Length > 3 && ColorUtility.TryParseHtmlString(parts[3].Trim(), out Color c)) p.Color = c;
         }
@@ -151,19 +151,19 @@ public static class Wearables
         return Clamp(p);
     }
 
-    private static string V(Vector3 v) => v.x.ToString("0.###", Inv) + "," + v.y.ToString("0.###", Inv) + "," + v.z.ToString("0.###", Inv);
+    private static string FormatVector(Vector3 v) => v.x.ToString("0.###", Inv) + "," + v.y.ToString("0.###", Inv) + "," + v.z.ToString("0.###", Inv);
 
-    private static Vector3 ParseV(string s)
+    private static Vector3 ParseVector(string s)
     {
         string[] parts = s.Split(',');
         if (parts.Length != 3) return Vector3.zero;
-        return new Vector3(F(parts[0]), F(parts[1]), F(parts[2]));
+        return new Vector3(ParseFloat(parts[0]), ParseFloat(parts[1]), ParseFloat(parts[2]));
     }
 
     /// <summary>
     /// NaN and infinities read as 0, so they never reach a transform.
     /// </summary>
-    private static float F(string x) => float.TryParse(x.Trim(), System.Globalization.NumberStyles.Float, Inv, out float v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : 0f;
+    private static float ParseFloat(string x) => float.TryParse(x.Trim(), System.Globalization.NumberStyles.Float, Inv, out float v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : 0f;
 
     public static GameObject Spawn(EffectDefinition def, Transform playerRoot, Func<Placement> adjust, Func<Color> defaultColor)
     {
