@@ -533,7 +533,7 @@ namespace BRCGambling
             // component's object in Cleanup also stops it.
             while (tmp != null && tmp.gameObject != null && tmp.gameObject.activeInHierarchy)
             {
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 // lightPos runs from -3 to len + 2, so the highlight and its two-character falloff
                 // slide fully in and out. "MONKEY CASINO" has 13 characters, giving 19 steps of
                 // 0.07 s per sweep.

@@ -130,8 +130,8 @@ public class InfoOverlay : MonoBehaviour
         label.alignment = TextAlignmentOptions.Center;
 
         EventTrigger trigger = closeObj.AddComponent<EventTrigger>();
-        UnityEngine.EventSystems.EventTrigger.Entry entry = new UnityEngine.EventSystems.EventTrigger.Entry();
-        entry.eventID = UnityEngine.EventSystems.EventTriggerType.PointerClick;
+        EventTrigger.Entry entry = new EventTrigger.Entry();
+        entry.eventID = EventTriggerType.PointerClick;
         entry.callback.AddListener(_ => Close());
         trigger.triggers.Add(entry);
     }
@@ -159,7 +159,7 @@ public class InfoOverlay : MonoBehaviour
             }
             tmp.text = sb.ToString();
             frame++;
-            yield return new UnityEngine.WaitForSeconds(speed);
+            yield return new WaitForSeconds(speed);
         }
     }
 
@@ -192,7 +192,7 @@ public class InfoOverlay : MonoBehaviour
         Cursor.lockState = CursorLockMode.Locked;
         // onClose runs before anything is destroyed.
         onClose?.Invoke();
-        if (overlayRoot != null) UnityEngine.Object.Destroy(overlayRoot);
-        UnityEngine.Object.Destroy(gameObject);
+        if (overlayRoot != null) Destroy(overlayRoot);
+        Destroy(gameObject);
     }
 }

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
-using BepInEx. Bootstrap;
+using BepInEx.Bootstrap;
 using BombRushMP.Common;
 using BombRushMP.Plugin;
-using BRCGambling;
 using Reptile;
 using UnityEngine;
 

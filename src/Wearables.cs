@@ -37,7 +37,7 @@ public static class Wearables
     private static readonly Dictionary<string, ConfigEntry<string>> saved = new Dictionary<string, ConfigEntry<string>>();
     private static readonly Dictionary<string, Placement> localAdjust = new Dictionary<string, Placement>();
 
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public static void Init(ConfigFile cfg)
     {
@@ -139,7 +139,7 @@ public static class Wearables
             string[] parts = text.Split('|');
             if (parts.Length > 0) p.Offset = ParseVector(parts[0]);
             if (parts.Length > 1) p.Rotation = ParseVector(parts[1]);
-            if (parts.Length > 2 && float.TryParse(parts[2].Trim(), System.Globalization.NumberStyles.Float, Inv, out float s)) p.Scale = s;
+            if (parts.Length > 2 && float.TryParse(parts[2].Trim(), NumberStyles.Float, Inv, out float s)) p.Scale = s;
             if (parts.Length > 3 && ColorUtility.TryParseHtmlString(parts[3].Trim(), out Color c)) p.Color = c;
         }
         catch (Exception)
@@ -163,7 +163,7 @@ public static class Wearables
     /// <summary>
     /// NaN and infinities read as 0, so they never reach a transform.
     /// </summary>
-    private static float ParseFloat(string x) => float.TryParse(x.Trim(), System.Globalization.NumberStyles.Float, Inv, out float v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : 0f;
+    private static float ParseFloat(string x) => float.TryParse(x.Trim(), NumberStyles.Float, Inv, out float v) && !float.IsNaN(v) && !float.IsInfinity(v) ? v : 0f;
 
     public static GameObject Spawn(EffectDefinition def, Transform playerRoot, Func<Placement> adjust, Func<Color> defaultColor)
     {
@@ -238,7 +238,7 @@ public class WearableFollower : MonoBehaviour
     /// If the field is absent this is null, and the frame falls back to the player root.
     /// </summary>
     private static readonly System.Reflection.FieldInfo VisualField =
-        typeof(Reptile.Player).GetField("visualTf", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+        typeof(Player).GetField("visualTf", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
 
     private EffectDefinition def;
     private Transform playerRoot;

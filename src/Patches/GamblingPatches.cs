@@ -122,7 +122,7 @@ namespace BRCGambling.Patches
                     bool teamGrace = playerCount >= 3;
                     if (teamGrace)
                     {
-                        System.Nullable<byte> currentTeam = null;
+                        byte? currentTeam = null;
                         bool allSameTeam = true;
                         foreach (var p in lobby.LobbyState.Players.Values)
                         {
