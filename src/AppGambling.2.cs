@@ -111,7 +111,7 @@ namespace BRCGambling
                 AddDescription("Host a new lobby or join another one.");
             };
             // The wager result always replaces the current screen, whichever screen is open.
-            WagerSync.OnResolve = (winnerId, matched, winnerName) => ShowWagerResult(winnerId, matched, winnerName);
+            WagerSync.OnResolve = (winnerId, repChange, winnerName) => ShowWagerResult(winnerId, repChange, winnerName);
             ShowMainMenu();
         }
 

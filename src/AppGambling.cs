@@ -128,9 +128,9 @@ namespace BRCGambling
                 AddDescription("Host a new lobby or join another one.");
             };
 
-            WagerSync.OnResolve = (winnerId, matched, winnerName) =>
+            WagerSync.OnResolve = (winnerId, repChange, winnerName) =>
             {
-                ShowWagerResult(winnerId, matched, winnerName);
+                ShowWagerResult(winnerId, repChange, winnerName);
             };
 
             ShowMainMenu();
